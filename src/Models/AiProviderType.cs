@@ -11,5 +11,6 @@ public enum AiProviderType
     Ollama,
     LMStudio,
     OpenAI,
-    Anthropic
+    Anthropic,
+    Internal
 }

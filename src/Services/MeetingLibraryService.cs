@@ -21,8 +21,3 @@ public interface IMeetingLibraryService
     /// </summary>
     Task<IReadOnlyList<Meeting>> GetRecentMeetingsAsync(int count = 5);
 }
-
-/// <summary>
-/// DateDesc is the default sort order.
-/// </summary>
-public enum MeetingSortOrder { DateDesc, DateAsc, DurationDesc, NameAsc }

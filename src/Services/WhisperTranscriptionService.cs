@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http;
-using Microsoft.Extensions.DependencyInjection;
 using FFMpegCore;
 using MeetingScribe.Helpers;
 using MeetingScribe.Models;
@@ -24,6 +23,7 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
     /// </summary>
     private readonly IGpuManagerService _gpuManager;
     private readonly ISettingsService _settingsService;
+    private readonly IFFmpegSetupService _ffmpegSetup;
     private WhisperProcessor? _currentProcessor;
 
     private static readonly string[] FillerWords =
@@ -33,10 +33,11 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
     // Everything else — including video (.mp4, .webm) — must go through ffmpeg first.
     private static readonly HashSet<string> WavExtensions = new(StringComparer.OrdinalIgnoreCase) { ".wav" };
 
-    public WhisperTranscriptionService(IGpuManagerService gpuManager, ISettingsService settingsService)
+    public WhisperTranscriptionService(IGpuManagerService gpuManager, ISettingsService settingsService, IFFmpegSetupService ffmpegSetup)
     {
         _gpuManager = gpuManager;
         _settingsService = settingsService;
+        _ffmpegSetup = ffmpegSetup;
     }
 
     public async Task<TranscriptionResult> TranscribeAsync(
@@ -69,8 +70,7 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
         if (!WavExtensions.Contains(Path.GetExtension(filePath)))
         {
             // Check ffmpeg availability first — fail fast if missing.
-            var setup = App.Services.GetRequiredService<IFFmpegSetupService>();
-            if (!await setup.IsFFmpegAvailableAsync())
+            if (!await _ffmpegSetup.IsFFmpegAvailableAsync())
             {
                 throw new TranscriptionException(Loc.AudioConverterMissing);
             }
@@ -97,7 +97,7 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
             progress.Report(TranscriptionProgress.Loading(modelName));
 
             var modelPath = GetModelPath(modelName);
-            var useGpu = _gpuManager.IsCudaAvailable();
+            var useGpu = _settingsService.Settings.UseGpu && _gpuManager.IsCudaAvailable();
             AppLog.Write($"[WHISPER] Loading model: {modelPath}");
             AppLog.Write($"[WHISPER] UseGpu={useGpu}, GpuInfo.IsAvailable={_gpuManager.GpuInfo.IsAvailable}, GpuName={_gpuManager.GpuInfo.Name}");
             AppLog.Write($"[WHISPER] Model exists: {File.Exists(modelPath)}");
