@@ -24,7 +24,7 @@ public sealed partial class AiSummaryService : IAiSummaryService
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
-    private static string BuildSystemPrompt(string language)
+    private static string BuildSystemPrompt(string? language)
     {
         // An empty string is treated like null so the model falls back to the transcript's own
         // language.
@@ -50,8 +50,8 @@ public sealed partial class AiSummaryService : IAiSummaryService
     /// strip reasoning blocks, then split the reply into sections.
     /// </summary>
     public async Task<SummaryResult> GenerateSummaryAsync(
-        string transcriptText, AiProviderConfig provider, string? customPrompt,
-        IProgress<string> statusUpdate, CancellationToken cancellationToken)
+        string transcriptText, AiProviderConfig provider, string? outputLanguage,
+        IProgress<string> progress, CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
 
@@ -59,16 +59,14 @@ public sealed partial class AiSummaryService : IAiSummaryService
             ? transcriptText[..MaxTranscriptLength] + "\n\n" + Loc.AiTruncated
             : transcriptText;
 
-        // The custom prompt argument is used as the output language name, not as extra
-        // instructions.
-        var systemMsg = BuildSystemPrompt(customPrompt);
+        var systemMsg = BuildSystemPrompt(outputLanguage);
         var userMsg = $"Meeting transcript:\n\n{text}";
 
         // Auto-detect model if empty (local providers)
         if (provider.IsLocal && string.IsNullOrEmpty(provider.EffectiveModel))
         {
-            statusUpdate.Report(Loc.AiAutoDetectModel);
-            var models = await GetAvailableModelsAsync(provider, cancellationToken);
+            progress.Report(Loc.AiAutoDetectModel);
+            var models = await GetAvailableModelsAsync(provider, ct);
             if (models.Count == 0)
                 throw new InvalidOperationException(string.Format(Loc.AiNoModelLoaded, provider.DisplayName));
             // Picks the first model the server lists and writes it back onto the provider, so
@@ -76,21 +74,21 @@ public sealed partial class AiSummaryService : IAiSummaryService
             provider.Model = models[0];
         }
 
-        statusUpdate.Report(string.Format(Loc.AiSendingRequest, provider.DisplayName));
+        progress.Report(string.Format(Loc.AiSendingRequest, provider.DisplayName));
 
         string result;
         // Anthropic uses its own message format and headers; every other provider type goes
         // through the OpenAI-style chat endpoint.
         if (provider.Type == AiProviderType.Anthropic)
-            result = await CallAnthropicAsync(provider, systemMsg, userMsg, statusUpdate, cancellationToken);
+            result = await CallAnthropicAsync(provider, systemMsg, userMsg, progress, ct);
         else
-            result = await CallOpenAiCompatibleAsync(provider, systemMsg, userMsg, statusUpdate, cancellationToken);
+            result = await CallOpenAiCompatibleAsync(provider, systemMsg, userMsg, progress, ct);
 
         // Strip <think>...</think> blocks (Qwen3, DeepSeek reasoning models)
         result = ThinkTagRegex().Replace(result, "").Trim();
 
         sw.Stop();
-        statusUpdate.Report(Loc.AiSummaryGenerated);
+        progress.Report(Loc.AiSummaryGenerated);
         return ParseSummaryResult(result, sw.Elapsed, provider.EffectiveModel);
     }
 

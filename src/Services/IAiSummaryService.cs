@@ -17,9 +17,9 @@ public interface IAiSummaryService
     Task<SummaryResult?> GenerateSummaryAsync(
         string transcriptText,
         AiProviderConfig provider,
-        string customPrompt,
-        IProgress<string>? statusUpdate,
-        CancellationToken cancellationToken);
+        string? outputLanguage,
+        IProgress<string>? progress,
+        CancellationToken ct);
     /// <summary>
     /// Lists the model names the configured provider offers.
     /// </summary>

@@ -18,12 +18,13 @@ public partial class TranscriptionViewModel : ObservableObject
     private readonly IUrlDownloadService _urlDownloadService;
     private readonly ILicenseService _licenseService;
     private readonly IDiarizationService _diarizationService;
+    private readonly IAiSummaryService _aiSummary;
     private readonly DispatcherQueue _dispatcherQueue;
     private CancellationTokenSource? _cts;
     private TranscriptionResult? _lastResult;
     private CancellationTokenSource? _downloadCts;
 
-    private static readonly (string Code, Func<string> Display)[] LanguageMap = new[]
+    private static readonly (string Code, Func<string> Display)[] LanguageMap = new (string Code, Func<string> Display)[]
     {
         ("Auto", () => Helpers.Loc.TransLangAuto),
         ("en", () => Helpers.Loc.LangEn),
@@ -220,7 +221,7 @@ public partial class TranscriptionViewModel : ObservableObject
             ? SelectedFilePath is not null
             : !string.IsNullOrWhiteSpace(UrlInput));
 
-    public TranscriptionViewModel(ITranscriptionService transcriptionService, IGpuManagerService gpuManager, ISettingsService settingsService, IMeetingLibraryService meetingLibrary, IUrlDownloadService urlDownloadService, ILicenseService licenseService, IDiarizationService diarizationService)
+    public TranscriptionViewModel(ITranscriptionService transcriptionService, IGpuManagerService gpuManager, ISettingsService settingsService, IMeetingLibraryService meetingLibrary, IUrlDownloadService urlDownloadService, ILicenseService licenseService, IDiarizationService diarizationService, IAiSummaryService aiSummary)
     {
         _transcriptionService = transcriptionService;
         _gpuManager = gpuManager;
@@ -229,6 +230,7 @@ public partial class TranscriptionViewModel : ObservableObject
         _urlDownloadService = urlDownloadService;
         _licenseService = licenseService;
         _diarizationService = diarizationService;
+        _aiSummary = aiSummary;
         _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
         _availableModelNames = [];
         _availableLanguages = BuildLanguageList();
@@ -630,8 +632,24 @@ public partial class TranscriptionViewModel : ObservableObject
                 // The transcript is shown before the library save, so it stays visible even when
                 // the trial library limit stops the save.
                 TranscriptionText = result.FullText;
-                await SaveToLibraryAsync(result);
+                var saved = await SaveToLibraryAsync(result);
                 StatusText = string.Format(Helpers.Loc.TransComplete, result.Segments.Count, result.Duration.ToString(@"hh\:mm\:ss"));
+                // Auto-summary: a failure is added to the status; the saved transcript stays as it is.
+                if (saved is not null && _settingsService.Settings.AiProvider.AutoSummarize
+                    && Helpers.FeatureGate.CanUseAiSummary(_licenseService.CurrentState.IsLicensed))
+                {
+                    try
+                    {
+                        var summaryProgress = new Progress<string>(s => _dispatcherQueue.TryEnqueue(() => ProgressText = s));
+                        saved.Summary = (await _aiSummary.GenerateSummaryAsync(saved.TranscriptText,
+                            provider: _settingsService.Settings.AiProvider, outputLanguage: null, progress: summaryProgress, ct: _cts.Token))?.Summary;
+                        await _meetingLibrary.SaveMeetingAsync(saved);
+                    }
+                    catch (Exception ex)
+                    {
+                        StatusText += " — " + string.Format(Helpers.Loc.TransError, ex.Message);
+                    }
+                }
             }
         catch (OperationCanceledException)
         {
@@ -691,7 +709,7 @@ public partial class TranscriptionViewModel : ObservableObject
         }
     }
 
-    private async Task SaveToLibraryAsync(TranscriptionResult result)
+    private async Task<Meeting?> SaveToLibraryAsync(TranscriptionResult result)
     {
         // Trial library limit
         var maxMeetings = Helpers.FeatureGate.MaxLibraryMeetings(_licenseService.CurrentState.IsLicensed);
@@ -703,7 +721,7 @@ public partial class TranscriptionViewModel : ObservableObject
             if (existing.Count >= maxMeetings)
             {
                 StatusText = string.Format(Helpers.Loc.TransLibraryFull, maxMeetings);
-                return;
+                return null;
             }
         }
 
@@ -720,5 +738,6 @@ public partial class TranscriptionViewModel : ObservableObject
         };
 
         await _meetingLibrary.SaveMeetingAsync(meeting);
+        return meeting;
     }
 }
