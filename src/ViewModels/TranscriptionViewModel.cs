@@ -633,7 +633,8 @@ public partial class TranscriptionViewModel : ObservableObject
                 // the trial library limit stops the save.
                 TranscriptionText = result.FullText;
                 var saved = await SaveToLibraryAsync(result);
-                StatusText = string.Format(Helpers.Loc.TransComplete, result.Segments.Count, result.Duration.ToString(@"hh\:mm\:ss"));
+                // A full trial library keeps its status text instead of the completion message.
+                if (saved is not null) StatusText = string.Format(Helpers.Loc.TransComplete, result.Segments.Count, result.Duration.ToString(@"hh\:mm\:ss"));
                 // Auto-summary: a failure is added to the status; the saved transcript stays as it is.
                 if (saved is not null && _settingsService.Settings.AiProvider.AutoSummarize
                     && Helpers.FeatureGate.CanUseAiSummary(_licenseService.CurrentState.IsLicensed))
