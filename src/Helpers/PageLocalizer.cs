@@ -20,7 +20,8 @@ public static class PageLocalizer
     {
         // Any failure while walking is swallowed so a bad element never blocks the page from
         // showing.
-        try { WalkTree(root); } catch { }
+        // The root's own tag counts too (MainWindow localizes its banners directly).
+        try { if (root is FrameworkElement self) LocalizeElement(self); WalkTree(root); } catch { }
         if (root is FrameworkElement fe && !fe.IsLoaded)
         {
             // The handler is declared before assignment so the lambda can refer to itself and
