@@ -69,10 +69,11 @@ public sealed class BatchTranscriptionService : IBatchTranscriptionService
             {
                 // Captures the loop index and file item so progress from this file is always
                 // reported against it.
+                var fileIndex = i;
                 var fileProgress = new Progress<TranscriptionProgress>(p =>
                 {
                     fileItem.Progress = p.Percentage;
-                    progress.Report(new BatchProgress { FileIndex = i, TotalFiles = files.Count, FileProgress = p.Percentage, StatusText = $"{fileItem.FileName}: {p.StatusText}" });
+                    progress.Report(new BatchProgress { FileIndex = fileIndex, TotalFiles = files.Count, FileProgress = p.Percentage, StatusText = $"{fileItem.FileName}: {p.StatusText}" });
                 });
 
                 var result = await _transcriptionService.TranscribeAsync(

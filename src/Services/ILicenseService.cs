@@ -22,7 +22,7 @@ public interface ILicenseService
     /// <summary>
     /// Validates a license key.
     /// </summary>
-    LicenseInfo? ValidateLicense(string key);
+    LicenseInfo ValidateLicense(string key);
 
     /// <summary>
     /// Gets the hardware ID for this device.
@@ -37,7 +37,7 @@ public interface ILicenseService
     /// <summary>
     /// Loads and validates the stored license.
     /// </summary>
-    Task<LicenseInfo?> LoadLicenseAsync();
+    Task<LicenseInfo> LoadLicenseAsync();
 
     /// <summary>
     /// Event fired when license state changes.
@@ -45,9 +45,9 @@ public interface ILicenseService
     event Action LicenseStateChanged;
 
     /// <summary>
-    /// Activates a key against the online service; returns null when activation fails.
+    /// Activates a key against the online service; a failed activation gives IsValid false and its message.
     /// </summary>
-    Task<LicenseInfo?> ActivateOnlineAsync(string key);
+    Task<LicenseInfo> ActivateOnlineAsync(string key);
 
     /// <summary>
     /// Rechecks the stored license online and may change CurrentState, which raises

@@ -68,9 +68,18 @@ public static class TinyWhisperModel
     private const int S = 16, V = 51864, AC = 1500, TC = 448, M = 80;
     private const int Eot = 50256, Beg = 50363, Ts = 1500;
 
-    /// <summary>Writes the model as ggml-{modelName}.bin into the settings' model directory.</summary>
+    /// <summary>
+    /// Writes the model as ggml-{modelName}.bin into the settings' model directory. Tests run in
+    /// parallel, so an existing model is kept and a new one appears whole, by a rename.
+    /// </summary>
     public static void WriteInto(ISettingsService settings, string modelName = "tiny")
-        => Write(Path.Combine(settings.GetModelDirectory(), $"ggml-{modelName}.bin"));
+    {
+        var path = Path.Combine(settings.GetModelDirectory(), $"ggml-{modelName}.bin");
+        if (File.Exists(path)) return;
+        var temp = $"{path}.{Guid.NewGuid():N}.tmp";
+        Write(temp);
+        File.Move(temp, path, overwrite: true);
+    }
 
     public static void Write(string path)
     {
