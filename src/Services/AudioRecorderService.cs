@@ -29,6 +29,7 @@ public sealed class AudioRecorderService : IAudioRecorderService, IDisposable
     public bool IsRecording { get; private set; }
     public bool IsPaused { get; private set; }
     public event Action<float>? AudioLevelChanged;
+    public event Action<float[]>? SamplesAvailable;
 
     public IReadOnlyList<AudioDeviceInfo> GetInputDevices()
     {
@@ -148,16 +149,20 @@ public sealed class AudioRecorderService : IAudioRecorderService, IDisposable
 
         // Calculate peak level for VU meter
         float max = 0;
+        // The device already records 16 kHz mono, so the samples only change from 16-bit to float.
+        var samples = new float[e.BytesRecorded / 2];
         // Reads little-endian 16-bit samples two bytes at a time; a stray final odd byte is
         // skipped.
         for (int i = 0; i < e.BytesRecorded - 1; i += 2)
         {
+            samples[i / 2] = BitConverter.ToInt16(e.Buffer, i) / 32768f;
             // Scales to 0..1; -32768 maps to exactly 1.0.
-            float sample = Math.Abs(BitConverter.ToInt16(e.Buffer, i) / 32768f);
+            float sample = Math.Abs(samples[i / 2]);
             if (sample > max) max = sample;
         }
         _peakLevel = max;
         AudioLevelChanged?.Invoke(max);
+        SamplesAvailable?.Invoke(samples);
     }
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)

@@ -23,4 +23,8 @@ public interface IAudioRecorderService
     TimeSpan GetElapsed();
     float GetPeakLevel();
     event Action<float>? AudioLevelChanged;
+    /// <summary>
+    /// Hands out each captured buffer as 16 kHz mono samples (-1..1); nothing is raised while paused.
+    /// </summary>
+    event Action<float[]>? SamplesAvailable;
 }
