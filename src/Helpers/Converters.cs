@@ -45,3 +45,59 @@ public sealed class ActiveSegmentBrushConverter : IValueConverter
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
 }
+
+/// <summary>Visible for true, Collapsed otherwise.</summary>
+public sealed class BoolToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is true ? Visibility.Visible : Visibility.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
+}
+
+/// <summary>Visible for a non-empty string, Collapsed for null or empty.</summary>
+public sealed class StringNotEmptyToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is string { Length: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
+}
+
+/// <summary>Visible for any non-null value, Collapsed for null.</summary>
+public sealed class NotNullToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is not null ? Visibility.Visible : Visibility.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
+}
+
+/// <summary>Gives every second speaker group a faint background so consecutive groups stand apart.</summary>
+public sealed class SpeakerGroupBackgroundConverter : IValueConverter
+{
+    private static readonly SolidColorBrush GroupBrush = new(Color.FromArgb(0x14, 0x80, 0x80, 0x80));
+    private static readonly SolidColorBrush PlainBrush = new(Microsoft.UI.Colors.Transparent);
+
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is int i && i % 2 == 0 ? GroupBrush : PlainBrush;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
+}
+
+/// <summary>Turns "#RRGGBB" or "#AARRGGBB" into a brush; anything else gives a transparent brush.</summary>
+public sealed class HexColorToBrushConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        if (value is string s && s.Length is 7 or 9 && s[0] == '#'
+            && uint.TryParse(s[1..], System.Globalization.NumberStyles.HexNumber, null, out var argb))
+        {
+            if (s.Length == 7) argb |= 0xFF000000;
+            return new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
+        }
+        return new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language) => throw new NotSupportedException();
+}

@@ -21,6 +21,7 @@ public partial class BatchFileItem : ObservableObject
     public partial BatchFileStatus Status { get; set; } = BatchFileStatus.Pending;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     public partial double Progress { get; set; }
 
     [ObservableProperty]
@@ -37,10 +38,6 @@ public partial class BatchFileItem : ObservableObject
         _ => "\uE823",
     };
 
-    /// <summary>
-    /// StatusText reads Progress, yet a Progress change notifies nothing for it, so the percentage
-    /// shown updates only when Status changes.
-    /// </summary>
     public string StatusText => Status switch
     {
         BatchFileStatus.Pending => Loc.BatchPending,

@@ -13,5 +13,5 @@ public interface IFFmpegSetupService
     /// </summary>
     Task<bool> IsFFmpegAvailableAsync();
     Task<string?> GetFFmpegPathAsync();
-    Task DownloadFFmpegAsync(IProgress<double>? progress, CancellationToken ct);
+    Task DownloadFFmpegAsync(IProgress<double>? progress, CancellationToken ct = default);
 }

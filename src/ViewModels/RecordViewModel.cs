@@ -116,6 +116,9 @@ public partial class RecordViewModel : ObservableObject
             return;
         }
 
+        // No recording without consent when the UI asks for it.
+        if (RecordingConsentRequested is not null && !await RecordingConsentRequested()) return;
+
         LiveTranscriptSegments.Clear();
         LiveTranscriptText = "";
         HasStopped = false;

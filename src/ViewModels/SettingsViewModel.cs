@@ -140,12 +140,8 @@ public partial class SettingsViewModel : ObservableObject
 
         DefaultLanguage = settings.DefaultLanguage;
 
-        // AI settings (LM Studio preselected — index 1)
-        AiProviderIndex = 1;
-        // InitializeAsync always forces the provider to LM Studio and writes that type back into
-        // the shared settings object, so a stored provider is not restored here; it only reaches
-        // disk on the next save.
-        settings.AiProvider.Type = AiProviderType.LMStudio;
+        // AI settings: the index follows AiProviderType's order.
+        AiProviderIndex = (int)settings.AiProvider.Type;
         AiApiKey = settings.AiProvider.ApiKey;
         AiBaseUrl = string.IsNullOrWhiteSpace(settings.AiProvider.BaseUrl)
             ? "http://localhost:1234" : settings.AiProvider.BaseUrl;

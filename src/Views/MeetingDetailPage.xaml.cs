@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 
 namespace MeetingScribe.Views;
@@ -105,8 +106,7 @@ public sealed partial class MeetingDetailPage : Page
     }
 
     /// <summary>
-    /// The page navigates back first, then switches the root NavigationView to the item tagged
-    /// "settings". If no such item exists, only the back navigation happens.
+    /// The page navigates back first, then selects the main window's "settings" item.
     /// </summary>
     private void AiInfoButton_Click(object sender, RoutedEventArgs e)
     {
@@ -114,18 +114,8 @@ public sealed partial class MeetingDetailPage : Page
         if (Frame.CanGoBack)
             Frame.GoBack();
 
-        // Find and select the Settings nav item
-        if (App.MainWindow.Content is NavigationView nav)
-        {
-            foreach (var item in nav.MenuItems.OfType<NavigationViewItem>())
-            {
-                if (item.Tag?.ToString() == "settings")
-                {
-                    nav.SelectedItem = item;
-                    break;
-                }
-            }
-        }
+        if (App.MainWindow is MainWindow main)
+            main.NavigateToTag("settings");
     }
 
     // ---- Segment editor hover opacity ----
@@ -283,6 +273,17 @@ public sealed partial class MeetingDetailPage : Page
             && flyout.Target is Button btn
             && btn.Content is string speaker)
             return speaker;
+        return null;
+    }
+
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T match) return match;
+            if (FindChild<T>(child) is { } found) return found;
+        }
         return null;
     }
 

@@ -48,12 +48,8 @@ public sealed partial class SettingsPage : Page
         // Set SelectedIndex once the ComboBox has loaded.
         AiProviderComboBox.Loaded += (_, _) =>
         {
-            var saved = App.Services.GetRequiredService<ISettingsService>().Settings.AiProvider.Type;
-            // Only the OpenAI-Compatible entry (index 1) is preselected.
-            int uiIndex = (int)saved == 1
-                ? (int)saved
-                : 1;
-            AiProviderComboBox.SelectedIndex = uiIndex;
+            // Item order follows AiProviderType (0 Ollama, 1 LM Studio, 2 OpenAI, 3 Anthropic).
+            AiProviderComboBox.SelectedIndex = (int)App.Services.GetRequiredService<ISettingsService>().Settings.AiProvider.Type;
         };
     }
 
