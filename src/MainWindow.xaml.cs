@@ -59,6 +59,8 @@ public sealed partial class MainWindow : Window
 
         WirePageEvents();
         WireViewModelEvents(this);
+        // Both language selectors, this window's and the Settings page's, end in Loc.Language.
+        Loc.LanguageChanged += OnLanguageChanged;
 
         // The event can be raised from any thread, so the handler is queued onto this window's
         // dispatcher before a dialog is shown.
@@ -405,12 +407,17 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Loc.Language is set before the labels are rebuilt below, so they read strings in the new
-        // language. The setting is saved before the view refresh.
+        // Setting Loc.Language rebuilds the labels through OnLanguageChanged, before the save.
         settingsService.Settings.AppLanguage = lang;
         Loc.Language = lang;
         await settingsService.SaveAsync();
+    }
 
+    void OnLanguageChanged()
+    {
+        // A change made on the Settings page moves this selector too; its handler then finds the
+        // setting unchanged and returns.
+        LanguageComboBox.SelectedIndex = Loc.Language switch { "de" => 1, "ru" => 2, _ => 0 };
         ApplyNavigationLocalization();
         var licenseService = App.Services.GetRequiredService<ILicenseService>();
         UpdateTrialBanner(licenseService);

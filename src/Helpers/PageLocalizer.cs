@@ -248,6 +248,7 @@ public static class PageLocalizer
             "BatchClear" => Loc.BatchClear,
             "BatchStart" => Loc.BatchStart,
             "BatchCancel" => Loc.BatchCancel,
+            "BatchLicenseRequired" => Loc.BatchLicenseRequired,
             "StatsTitle" => Loc.StatsTitle,
             "StatsSubtitle" => Loc.StatsSubtitle,
             "StatsMeetings" => Loc.StatsMeetings,

@@ -25,6 +25,7 @@ public partial class BatchFileItem : ObservableObject
     public partial double Progress { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     public partial string? ErrorMessage { get; set; }
 
     public bool IsProcessing => Status == BatchFileStatus.Processing;

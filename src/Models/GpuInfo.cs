@@ -31,7 +31,7 @@ public sealed class GpuInfo
     /// <summary>Human-readable description for the UI label.</summary>
     public string StatusText => IsAvailable
         ? $"{Name} — {VramText} VRAM"
-        : "Keine kompatible GPU erkannt";
+        : Helpers.Loc.HomeNoNvidiaGpu;
 
     /// <summary>Recommended Whisper model for this GPU.</summary>
     public WhisperModelInfo RecommendedModel

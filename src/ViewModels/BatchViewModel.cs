@@ -183,6 +183,9 @@ public partial class BatchViewModel : ObservableObject
                 progress,
                 _cts.Token);
 
+            // The last file's status follows its last progress report, so the counts are taken again here.
+            CompletedCount = Files.Count(f => f.Status == BatchFileStatus.Done);
+            ErrorCount = Files.Count(f => f.Status == BatchFileStatus.Error);
             StatusText = string.Format(Loc.BatchComplete, CompletedCount, ErrorCount);
         }
         catch (OperationCanceledException)

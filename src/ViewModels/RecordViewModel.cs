@@ -116,8 +116,8 @@ public partial class RecordViewModel : ObservableObject
             return;
         }
 
-        // No recording without consent when the UI asks for it.
-        if (RecordingConsentRequested is not null && !await RecordingConsentRequested()) return;
+        // With no consent handler attached, consent is treated as declined.
+        if (RecordingConsentRequested is null || !await RecordingConsentRequested()) return;
 
         LiveTranscriptSegments.Clear();
         LiveTranscriptText = "";

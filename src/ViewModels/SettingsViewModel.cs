@@ -277,10 +277,10 @@ public partial class SettingsViewModel : ObservableObject
         settings.Theme = (ThemeMode)ThemeIndex;
         settings.OutputFolder = OutputFolder;
 
-        // Matching is by combo text first, then by display name contained in the text, so a label
-        // that changed format still maps to a model; with no match the name falls back to
-        // "large-v3-turbo".
-        var matchedModel = _models.FirstOrDefault(m => m.ComboBoxText == DefaultModelName)
+        // Matching is by position in the combo list, which was built from _models in the language
+        // of that moment, then by display name contained in the text; with no match the name falls
+        // back to "large-v3-turbo".
+        var matchedModel = _models.ElementAtOrDefault(AvailableModelNames.ToList().IndexOf(DefaultModelName ?? ""))
                          ?? _models.FirstOrDefault(m => DefaultModelName?.Contains(m.DisplayName) == true);
         settings.DefaultModel = matchedModel?.Name ?? "large-v3-turbo";
 

@@ -60,6 +60,7 @@ public partial class TranscriptionViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsFileMode), nameof(IsUrlMode))]
+    [NotifyCanExecuteChangedFor(nameof(StartTranscriptionCommand))]
     private int _sourceModeIndex;
 
     public bool IsFileMode => SourceModeIndex == 0;
@@ -418,6 +419,12 @@ public partial class TranscriptionViewModel : ObservableObject
             SelectedFilePath = file.Path;
             SelectedFileName = file.Name;
         }
+    }
+
+    partial void OnRemoveFillerWordsChanged(bool value)
+    {
+        _settingsService.Settings.RemoveFillerWords = value;
+        _settingsService.SaveAsync();
     }
 
     partial void OnEnableDiarizationChanged(bool value)

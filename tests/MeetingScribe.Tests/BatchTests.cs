@@ -39,20 +39,29 @@ public class BatchTests
     [Fact]
     public async Task FilesAreSavedAsMeetingsUntilTheTrialLibraryHoldsFive()
     {
-        var files = await FilesInEmptyLibraryAsync("standup", "review", "retro");
+        var files = await FilesInEmptyLibraryAsync("standup", "broken", "review", "retro");
+        File.WriteAllText(files[1].FilePath, "not audio");
         for (var i = 0; i < 3; i++) await _library.SaveMeetingAsync(new Meeting { Title = $"old {i}" });
+        // What each row shows: the StatusText last announced to the bound list.
+        var shown = new Dictionary<BatchFileItem, string>();
+        foreach (var f in files)
+            f.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(BatchFileItem.StatusText)) shown[f] = f.StatusText; };
         using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
 
         await _batch.ProcessBatchAsync(files, "batch", "en", false, new SyncProgress<BatchProgress>(_ => { }), cts.Token);
 
         var meetings = await _library.GetAllMeetingsAsync();
         Assert.Equal(5, meetings.Count);
-        Assert.All(files.Take(2), f => Assert.Equal(BatchFileStatus.Done, f.Status));
+        Assert.Equal(BatchFileStatus.Done, files[0].Status);
+        Assert.Equal(BatchFileStatus.Done, files[2].Status);
         Assert.Equal("um hello", meetings.Single(m => m.Title == "review").TranscriptText);
-        Assert.Equal(BatchFileStatus.Error, files[2].Status);
-        Assert.Equal(string.Format(Loc.TransLibraryFull, 5), files[2].ErrorMessage);
-        Assert.Equal(0, files[2].Progress);
-        Assert.DoesNotContain(meetings, m => m.Title == "retro");
+        Assert.Equal(BatchFileStatus.Error, files[1].Status);
+        Assert.False(string.IsNullOrEmpty(files[1].ErrorMessage));
+        Assert.Equal(files[1].ErrorMessage, shown[files[1]]);
+        Assert.Equal(BatchFileStatus.Error, files[3].Status);
+        Assert.Equal(string.Format(Loc.TransLibraryFull, 5), shown[files[3]]);
+        Assert.Equal(0, files[3].Progress);
+        Assert.DoesNotContain(meetings, m => m.Title is "retro" or "broken");
     }
 
     [Fact]

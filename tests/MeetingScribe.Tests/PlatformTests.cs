@@ -21,6 +21,7 @@ public class PlatformTests
         var info = await gpu.DetectGpuAsync();
 
         Assert.False(info.IsAvailable);
+        Assert.Equal(Helpers.Loc.HomeNoNvidiaGpu, info.StatusText);
         Assert.False(gpu.IsCudaAvailable());
         Assert.Equal("base", gpu.GetRecommendedModel());
     }
