@@ -117,6 +117,7 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
     private Microsoft.UI.Xaml.DispatcherTimer? _playbackTimer;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanRunDiarization))]
     public partial bool HasAudio { get; set; }
 
     [NotifyPropertyChangedFor(nameof(PlayPauseGlyph))]
@@ -265,7 +266,16 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
         WordCount = meeting.WordCount;
         SummaryText = meeting.Summary;
 
+        LoadSegments(meeting);
+        // Audio
+        InitAudioPlayer(meeting.AudioFilePath);
+    }
+
+    /// <summary>Builds the segment rows, speaker chips and groups; also run after "Detect speakers".</summary>
+    private void LoadSegments(Meeting meeting)
+    {
         Segments.Clear();
+        SelectedSegmentCount = 0;
         // Determine whether this meeting has actual speakers assigned
         var diarizationWasRun = meeting.Speakers is { Count: > 0 };
         foreach (var segment in meeting.Segments)
@@ -298,8 +308,6 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
         // A new group index starts whenever the speaker changes from the previous segment. For
         // example, the speaker sequence A, A, B, A yields groups 1, 1, 2, 3.
         AssignSpeakerGroupIndices();
-        // Audio
-        InitAudioPlayer(meeting.AudioFilePath);
     }
 
     private void InitAudioPlayer(string? audioPath)
@@ -413,7 +421,7 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
         await _meetingLibrary.SaveMeetingAsync(_meeting);
     }
 
-    private void RebuildUniqueSpeakers()
+    public void RebuildUniqueSpeakers()
     {
         UniqueSpeakers = Segments
             .Where(s => !string.IsNullOrEmpty(s.SpeakerName))
@@ -774,25 +782,16 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
             // Merge speaker names into transcript segments
             _diarizationService.MergeSpeakersIntoSegments(_meeting.Segments, diaSegments);
 
-            // Refresh ViewModel segments — clear and rebuild from Meeting
-            Segments.Clear();
-            foreach (var segment in _meeting.Segments)
-            {
-                var vm = new SegmentViewModel(segment)
-                {
-                    OriginalSpeakerName = segment.Speaker ?? "",
-                };
-                vm.SpeakerRenamed += OnSpeakerRenamed;
-                Segments.Add(vm);
-            }
-
-            // Save updated meeting
             _meeting.Speakers = _meeting.Segments
                 .Where(s => s.HasSpeaker)
                 .Select(s => s.Speaker!)
                 .Distinct()
                 .ToList();
 
+            // Refresh ViewModel segments — rebuilt from Meeting as opening it does
+            LoadSegments(_meeting);
+
+            // Save updated meeting
             await _meetingLibrary.SaveMeetingAsync(_meeting);
 
             DiarizationStatus = string.Format(Helpers.Loc.DiaSpeakersFound, _meeting.Speakers.Count);

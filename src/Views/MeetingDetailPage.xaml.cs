@@ -210,6 +210,7 @@ public sealed partial class MeetingDetailPage : Page
                 // Rename all segments with this speaker
                 foreach (var seg in ViewModel.Segments.Where(s => s.SpeakerName == oldName).ToList())
                     seg.SetSpeakerNameSilent(newName);
+                ViewModel.RebuildUniqueSpeakers();
                 ViewModel.SaveSegmentEditsCommand.Execute(null);
             }
         }
