@@ -89,7 +89,8 @@ public class AiSummaryTests : IDisposable
     [Fact]
     public async Task CancelEndsWithOperationCanceled()
     {
-        var provider = new AiProviderConfig { Type = AiProviderType.LMStudio, BaseUrl = StartServer() };
+        // The token is cancelled before any request, so no server is needed.
+        var provider = new AiProviderConfig { Type = AiProviderType.LMStudio, BaseUrl = FreeUrl() };
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SummarizeAsync(provider, new CancellationToken(true)));
     }

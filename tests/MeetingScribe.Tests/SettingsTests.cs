@@ -64,7 +64,8 @@ public class SettingsTests
         }
         finally
         {
-            File.Delete(SettingsPath);
+            // With no file written and no save before it, the folder may not exist.
+            if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
         }
     }
 }
