@@ -270,9 +270,9 @@ public sealed partial class AiSummaryService : IAiSummaryService
             }
             else if (trimmed.StartsWith("- ") || trimmed.StartsWith("* "))
             {
-                // Strips leading bracket and space characters, so a checklist item like "- [ ]
-                // Call" becomes "Call", and "- [x] Call" becomes "x] Call".
-                var item = trimmed[2..].TrimStart('[', ']', ' ');
+                // Strips a done mark and leading bracket and space characters, so checklist items
+                // like "- [ ] Call" and "- [x] Call" both become "Call".
+                var item = System.Text.RegularExpressions.Regex.Replace(trimmed[2..], @"^\[[xX]\]", "").TrimStart('[', ']', ' ');
                 // Bullets under headings matching neither list, or before any heading, are left
                 // only in the raw summary.
                 if (currentSection.Contains("punkt") || currentSection.Contains("key") || currentSection.Contains("insight"))

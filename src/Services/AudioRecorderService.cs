@@ -65,7 +65,20 @@ public sealed class AudioRecorderService : IAudioRecorderService, IDisposable
         _waveIn.DataAvailable += OnDataAvailable;
         _waveIn.RecordingStopped += OnRecordingStopped;
 
-        _waveIn.StartRecording();
+        try
+        {
+            _waveIn.StartRecording();
+        }
+        catch
+        {
+            // A busy or missing device releases the writer, its file and the device again.
+            _writer.Dispose();
+            _writer = null;
+            try { File.Delete(_tempFilePath); } catch { }
+            _waveIn.Dispose();
+            _waveIn = null;
+            throw;
+        }
         _stopwatch.Restart();
         _pauseAccumulated = TimeSpan.Zero;
         IsRecording = true;
@@ -167,8 +180,10 @@ public sealed class AudioRecorderService : IAudioRecorderService, IDisposable
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)
     {
-        // Releases the device after the stop request has finished, on the capture side.
-        _waveIn?.Dispose();
-        _waveIn = null;
+        // Releases the device that stopped, on the capture side. A recording started since then
+        // has its own device, which stays.
+        (sender as WaveInEvent)?.Dispose();
+        if (ReferenceEquals(sender, _waveIn))
+            _waveIn = null;
     }
 }

@@ -199,6 +199,10 @@ public sealed class DiarizationService : IDiarizationService
         {
             gcHandle.Free();
             AppLog.Write("[DIARIZATION] Samples unpinned");
+            // The samples are in memory, so a temporary conversion goes now, also when the run
+            // was cancelled or the engine threw.
+            if (wavPath != audioFilePath)
+                try { File.Delete(wavPath); } catch { }
         }
 
         // A run stopped through the callback can still return segments. Checking here discards
@@ -296,14 +300,15 @@ public sealed class DiarizationService : IDiarizationService
 
     private static async Task<string> ConvertTo16kMonoWavAsync(string inputPath, CancellationToken ct)
     {
-        // A WAV that already matches 16 kHz mono is used as-is. If it cannot be read or has
-        // another format, the catch falls through to the FFmpeg conversion.
+        // A WAV that already is 16 kHz mono 16-bit PCM is used as-is. If it cannot be read or has
+        // another format, it goes through the FFmpeg conversion.
         if (inputPath.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
         {
             try
             {
                 using var testReader = new WaveFileReader(inputPath);
-                if (testReader.WaveFormat.SampleRate == 16000 && testReader.WaveFormat.Channels == 1)
+                if (testReader.WaveFormat.SampleRate == 16000 && testReader.WaveFormat.Channels == 1
+                    && testReader.WaveFormat.Encoding == WaveFormatEncoding.Pcm && testReader.WaveFormat.BitsPerSample == 16)
                 {
                 AppLog.Write("[DIARIZATION] Input is already 16kHz mono WAV");
                 return inputPath;
@@ -331,7 +336,17 @@ public sealed class DiarizationService : IDiarizationService
         // Reading stderr starts before waiting on the process, so FFmpeg cannot block on a full
         // pipe while this code waits for it to exit.
         var stderrTask = process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await process.WaitForExitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled conversion stops FFmpeg and removes its partial output.
+            try { process.Kill(true); process.WaitForExit(); } catch { }
+            try { File.Delete(tempWav); } catch { }
+            throw;
+        }
         if (process.ExitCode != 0)
         {
             var stderr = await stderrTask.ConfigureAwait(false);

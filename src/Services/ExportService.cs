@@ -329,6 +329,12 @@ public sealed class ExportService : IExportService
         if (bold) props.AppendChild(new Bold());
         if (color is not null) props.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Color { Val = color });
         run.PrependChild(props);
-        run.AppendChild(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
+        // A newline inside a Text renders as a space, so each line gets its own Text with a break between.
+        var lines = text.Split('\n');
+        for (var i = 0; i < lines.Length; i++)
+        {
+            if (i > 0) run.AppendChild(new Break());
+            run.AppendChild(new Text(lines[i].TrimEnd('\r')) { Space = SpaceProcessingModeValues.Preserve });
+        }
     }
 }

@@ -84,8 +84,10 @@ public sealed class GpuManagerService : IGpuManagerService
             using var proc = System.Diagnostics.Process.Start(psi);
             if (proc == null) return 0;
 
-            var output = proc.StandardOutput.ReadToEnd().Trim();
+            // Read asynchronously so a tool that never closes its output still meets the timeout.
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
             if (!proc.WaitForExit(5000)) { try { proc.Kill(); } catch { } return 0; }
+            var output = outputTask.Result.Trim();
 
             // Output is like "24564" (MB), possibly with multiple GPUs - take the first
             var first = output.Split('\n')[0].Trim();

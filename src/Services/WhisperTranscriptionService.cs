@@ -65,9 +65,9 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
         string? tempWavPath = null;
         var inputPath = filePath;
         var converted = false;
-        // Only the extension is checked, so a ".wav" file is passed through as is even if its
-        // sample rate or channel count differs from what Whisper expects.
-        if (!WavExtensions.Contains(Path.GetExtension(filePath)))
+        // A ".wav" file is passed through as is only when it already is 16 kHz mono 16-bit PCM;
+        // any other WAV is converted like the other containers.
+        if (!WavExtensions.Contains(Path.GetExtension(filePath)) || !IsWhisperReadyWav(filePath))
         {
             // Check ffmpeg availability first — fail fast if missing.
             if (!await _ffmpegSetup.IsFFmpegAvailableAsync())
@@ -85,13 +85,14 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
             tempWavPath = Path.Combine(Path.GetTempPath(), $"meetingscribe_{Guid.NewGuid():N}.wav");
             inputPath = tempWavPath;
             // Set before conversion starts so the finally block can still delete a partly written
-            // file; if ffmpeg throws here, though, the try below has not been entered yet.
+            // file; the conversion itself runs inside the try below.
             converted = true;
-            await ConvertToWavAsync(filePath, tempWavPath, cancellationToken);
         }
 
         try
         {
+            if (converted)
+                await ConvertToWavAsync(filePath, inputPath, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
             progress.Report(TranscriptionProgress.Loading(modelName));
@@ -133,7 +134,8 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
             // Log loaded native DLLs to verify whisper.dll is loaded
             try
             {
-                foreach (System.Diagnostics.ProcessModule m in System.Diagnostics.Process.GetCurrentProcess().Modules)
+                using var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+                foreach (System.Diagnostics.ProcessModule m in currentProcess.Modules)
                 {
                     var name = m.ModuleName.ToLowerInvariant();
                     if (name.Contains("whisper") || name.Contains("ggml") || name.Contains("cuda") || name.Contains("cublas"))
@@ -357,9 +359,21 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
         return Path.Combine(_settingsService.GetModelDirectory(), $"ggml-{modelName}.bin");
     }
 
+    private static bool IsWhisperReadyWav(string path)
+    {
+        try
+        {
+            using var reader = new WaveFileReader(path);
+            var format = reader.WaveFormat;
+            return format.Encoding == WaveFormatEncoding.Pcm && format.SampleRate == 16000 && format.Channels == 1 && format.BitsPerSample == 16;
+        }
+        catch { return false; }
+    }
+
     /// <summary>
     /// Converts any input file to a 16kHz mono 16-bit WAV using ffmpeg (via FFMpegCore).
-    /// Used when the source is not a WAV file (e.g. a video container such as MP4/MKV/WebM).
+    /// Used when the source is not a WAV file (e.g. a video container such as MP4/MKV/WebM) or a
+    /// WAV in another format.
     /// </summary>
     private static async Task ConvertToWavAsync(string inputPath, string outputPath, CancellationToken ct)
     {

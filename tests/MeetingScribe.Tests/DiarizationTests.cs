@@ -24,11 +24,11 @@ public class DiarizationTests
     }
 
     /// <summary>8 s: a low voice, a pause, a high voice, a pause, the low voice again.</summary>
-    private static string TwoVoices()
+    private static string TwoVoices(string codec = "pcm_s16le")
     {
         const string low = "0.3*sin(2*PI*120*t)+0.2*sin(2*PI*240*t)", high = "0.3*sin(2*PI*260*t)+0.2*sin(2*PI*520*t)";
         var path = Path.Combine(TestEnvironment.NewFolder(), "two_voices.wav");
-        TestEnvironment.Ffmpeg($"-f lavfi -i \"aevalsrc='if(lt(t,2),{low},if(lt(t,3),0,if(lt(t,5),{high},if(lt(t,6),0,{low}))))':s=16000:d=8\" -ac 1 -sample_fmt s16 \"{path}\"");
+        TestEnvironment.Ffmpeg($"-f lavfi -i \"aevalsrc='if(lt(t,2),{low},if(lt(t,3),0,if(lt(t,5),{high},if(lt(t,6),0,{low}))))':s=16000:d=8\" -ac 1 -c:a {codec} \"{path}\"");
         return path;
     }
 
@@ -46,12 +46,14 @@ public class DiarizationTests
         Assert.Equal(string.Format(Loc.DiaSpeakersFound, 2), reports[^1].StatusText);
     }
 
-    [Fact]
-    public async Task OneSpeakerGivesOneSegment()
+    [Theory]
+    [InlineData("pcm_s16le")]
+    [InlineData("pcm_f32le")]
+    public async Task OneSpeakerGivesOneSegment(string codec)
     {
         _settings.Settings.DiarizationSpeakerCount = 1;
 
-        var turns = await _service.DiarizeAsync(TwoVoices(), new SyncProgress<DiarizationProgress>(_ => { }), CancellationToken.None);
+        var turns = await _service.DiarizeAsync(TwoVoices(codec), new SyncProgress<DiarizationProgress>(_ => { }), CancellationToken.None);
 
         Assert.Single(turns);
         Assert.InRange(turns[0].EndSec, 7.5, 8.5);

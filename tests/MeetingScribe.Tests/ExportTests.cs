@@ -60,14 +60,20 @@ public class ExportTests
     [Fact]
     public async Task DocxHoldsTitleSummaryAndTranscript()
     {
-        await _export.ExportAsDocxAsync(SampleMeeting(), PathFor("m.docx"));
+        var meeting = SampleMeeting();
+        meeting.Summary = "The budget was agreed.\n- Send the minutes";
+        await _export.ExportAsDocxAsync(meeting, PathFor("m.docx"));
 
         using var doc = WordprocessingDocument.Open(PathFor("m.docx"), false);
-        var paragraphs = doc.MainDocumentPart!.Document.Body!.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>()
+        var body = doc.MainDocumentPart!.Document.Body!;
+        var paragraphs = body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>()
             .Select(p => p.InnerText).ToList();
         Assert.Equal("Budget review", paragraphs[0]);
-        Assert.Contains("The budget was agreed.", paragraphs);
         Assert.Contains("[00:04] [Ben] Fine by me.", paragraphs);
+        // Each summary line stands on its own line: a break between the two texts, no newline in either.
+        var summary = body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Single(p => p.InnerText.StartsWith("The budget"));
+        Assert.Equal(["The budget was agreed.", "- Send the minutes"], summary.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>().Select(t => t.Text));
+        Assert.Single(summary.Descendants<DocumentFormat.OpenXml.Wordprocessing.Break>());
     }
 
     [Fact]

@@ -23,13 +23,17 @@ public class TranscriptionTests
         var wav = TestEnvironment.SineWav(dir, 5);
         var mp3 = Path.Combine(dir, "talk.mp3");
         TestEnvironment.Ffmpeg($"-i \"{wav}\" \"{mp3}\"");
+        var stereo = Path.Combine(dir, "stereo_44k.wav");
+        TestEnvironment.Ffmpeg($"-i \"{wav}\" -ar 44100 -ac 2 \"{stereo}\"");
         var reports = new List<TranscriptionProgress>();
 
         var raw = await service.TranscribeAsync(wav, "tiny", "en", false, new SyncProgress<TranscriptionProgress>(reports.Add), CancellationToken.None);
         var clean = await service.TranscribeAsync(mp3, "tiny", "Auto", true, new SyncProgress<TranscriptionProgress>(_ => { }), CancellationToken.None);
+        var recorded = await service.TranscribeAsync(stereo, "tiny", "en", false, new SyncProgress<TranscriptionProgress>(_ => { }), CancellationToken.None);
 
         Assert.Equal("um hello", raw.FullText);
         Assert.Equal("hello", clean.FullText);
+        Assert.Equal("um hello", recorded.FullText);
         Assert.Single(clean.Segments);
         Assert.Equal("tiny", clean.ModelName);
         Assert.Equal(100, reports[^1].Percentage);
