@@ -24,9 +24,11 @@ public partial class App : Application
     {
         InitializeComponent();
 
-        // Suppress unhandled WinUI exceptions and unobserved task exceptions
-        UnhandledException += (_, e) => { e.Handled = true; };
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => { e.SetObserved(); };
+        // Log unhandled WinUI exceptions and unobserved task exceptions. A WinUI one is suppressed
+        // once the window exists; before that it ends the process, so a failed launch leaves no
+        // windowless process behind.
+        UnhandledException += (_, e) => { Helpers.AppLog.Write($"[APP] Unhandled: {e.Exception}"); e.Handled = _mainWindow is not null; };
+        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => { Helpers.AppLog.Write($"[APP] Unobserved: {e.Exception}"); e.SetObserved(); };
 
         // Native backend order: CUDA first, then the CPU builds as fallback.
         Whisper.net.LibraryLoader.RuntimeOptions.RuntimeLibraryOrder = new()
@@ -89,8 +91,7 @@ public partial class App : Application
 
     /// <summary>
     /// async void is required by the override signature; an exception after an await here is routed
-    /// to UnhandledException, which the constructor marks handled, so startup failures after this
-    /// point do not end the process.
+    /// to UnhandledException, which logs it and, as no window exists yet, lets it end the process.
     /// </summary>
     protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {

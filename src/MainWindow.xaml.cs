@@ -291,9 +291,11 @@ public sealed partial class MainWindow : Window
         }
 
         // Menu navigation starts a new history, so Back only walks through pages opened from
-        // inside a page, such as meeting details.
-        ContentFrame.BackStack.Clear();
+        // inside a page, such as meeting details. Navigate pushes the page being left, so the
+        // history is cleared after it.
         ContentFrame.Navigate(targetPageType);
+        ContentFrame.BackStack.Clear();
+        NavView.IsBackEnabled = false;
     }
 
     public void NavigateToTag(string tag)

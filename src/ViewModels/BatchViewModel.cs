@@ -162,6 +162,9 @@ public partial class BatchViewModel : ObservableObject
             // thread.
             _dispatcherQueue.TryEnqueue(() =>
             {
+                // An update queued behind the end of the run is dropped, so it cannot overwrite
+                // the completion line and the final counts.
+                if (!IsProcessing) return;
                 // Each finished file counts as 100 points, plus the current file's percent,
                 // averaged over all files: file index 2 of 4 at 50% gives (200 + 50) / 4 = 62.5.
                 OverallProgress = (p.FileIndex * 100.0 + p.FileProgress) / p.TotalFiles;

@@ -26,8 +26,8 @@ public partial class LibraryViewModel : ObservableObject
 
     partial void OnSearchQueryChanged(string value)
     {
-        // The task is discarded, so typing quickly can start overlapping searches; whichever
-        // finishes last sets Meetings, and an exception is not observed here.
+        // The task is discarded, so typing quickly can start overlapping searches; only the one
+        // for the current query sets Meetings. Unreadable meetings are skipped by the service.
         _ = SearchAsync();
     }
 
@@ -66,7 +66,9 @@ public partial class LibraryViewModel : ObservableObject
     [RelayCommand]
     private async Task SearchAsync()
     {
-        var results = await _meetingLibrary.SearchMeetingsAsync(SearchQuery);
+        var query = SearchQuery;
+        var results = await _meetingLibrary.SearchMeetingsAsync(query);
+        if (query != SearchQuery) return;
         Meetings = new ObservableCollection<Meeting>(results);
         HasMeetings = Meetings.Count > 0;
     }

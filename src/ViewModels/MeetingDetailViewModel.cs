@@ -313,6 +313,10 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
     private void InitAudioPlayer(string? audioPath)
     {
         HasAudio = false;
+        // A player from a meeting loaded before is stopped and released first.
+        _playbackTimer?.Stop();
+        _mediaPlayer?.Dispose();
+        _mediaPlayer = null;
         // When the file is missing, no player or timer is created, and the playback commands
         // return early.
         if (string.IsNullOrEmpty(audioPath) || !System.IO.File.Exists(audioPath)) return;

@@ -204,6 +204,9 @@ public partial class RecordViewModel : ObservableObject
     {
         if (!IsRecording) return;
 
+        // The token source of the recording being stopped. A recording started while this stop
+        // still transcribes gets its own, which this stop leaves alone.
+        var cts = _cts;
         try
         {
             _cts?.Cancel();
@@ -240,12 +243,15 @@ public partial class RecordViewModel : ObservableObject
         if (!string.IsNullOrEmpty(_lastRecordingPath) && File.Exists(_lastRecordingPath))
         {
             var fileInfo = new FileInfo(_lastRecordingPath);
-            // Files under 1000 bytes count as too short to transcribe. This early return skips the
-            // disposal of _cts at the end of the method, so the next start replaces it without
-            // disposing it.
+            // Files under 1000 bytes count as too short to transcribe; the file and the token
+            // source are released here too.
             if (fileInfo.Length < 1000) // Skip very short recordings
             {
                 StatusText = Loc.RecTooShort;
+                try { File.Delete(_lastRecordingPath); } catch { }
+                _lastRecordingPath = null;
+                cts?.Dispose();
+                _cts = null;
                 return;
             }
 
@@ -296,8 +302,9 @@ public partial class RecordViewModel : ObservableObject
             }
         }
 
-        _cts?.Dispose();
-        _cts = null;
+        cts?.Dispose();
+        if (ReferenceEquals(_cts, cts))
+            _cts = null;
     }
 
     [RelayCommand]

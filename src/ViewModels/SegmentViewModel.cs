@@ -55,6 +55,7 @@ public partial class SegmentViewModel : ObservableObject
 
     /// <summary>Currently assigned speaker label.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DisplaySpeakerName))]
     private string _speakerName = string.Empty;
 
     /// <summary>Whether this segment's time range contains the current playback position.</summary>

@@ -606,7 +606,7 @@ public partial class TranscriptionViewModel : ObservableObject
 
                 // A diarization failure is logged and swallowed here, so the Whisper transcript is
                 // still shown and saved, just without speaker labels. Cancellation during this
-                // await is also caught here rather than by the outer handler.
+                // await goes on to the outer handler, so the run is reported as aborted.
                 if (diaTask is not null)
                 {
                     // If diarization is still running once Whisper is done, the bar switches to
@@ -631,6 +631,7 @@ public partial class TranscriptionViewModel : ObservableObject
                     catch (Exception diaEx)
                     {
                             IsTranscribingIndeterminate = false;
+                        if (diaEx is OperationCanceledException) throw;
                         Helpers.AppLog.Write($"[DIARIZATION] Error: {diaEx.GetType().Name}: {diaEx.Message}");
                         Helpers.AppLog.Write($"[DIARIZATION] StackTrace: {diaEx.StackTrace}");
                     }
