@@ -212,15 +212,11 @@ public sealed class DiarizationService : IDiarizationService
         if (segments is null || segments.Length == 0)
         {
             AppLog.Write("[DIARIZATION] No segments returned");
-            if (wavPath != audioFilePath)
-                try { File.Delete(wavPath); } catch { }
             progress.Report(DiarizationProgress.Done(0));
             return Array.Empty<SpeakerSegment>();
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        if (wavPath != audioFilePath)
-            try { File.Delete(wavPath); } catch { }
 
         var speakerNames = new Dictionary<int, string>();
         var result = new List<SpeakerSegment>();
