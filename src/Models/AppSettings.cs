@@ -2,7 +2,6 @@ namespace MeetingScribe.Models;
 
 public sealed class AppSettings
 {
-    // Existing
     public bool RemoveFillerWords { get; set; } = false;
     public bool EnableDiarization { get; set; } = false;
     public int DiarizationSpeakerCount { get; set; } = 0;
@@ -23,17 +22,17 @@ public sealed class AppSettings
     public double DiarizationThreshold { get; set; } = 0.75;
     public string AppLanguage { get; set; } = "en";
 
-    // New — Onboarding & UI
+    // Onboarding & UI
     public bool OnboardingCompleted { get; set; } = false;
     public bool HasSeenRecordingConsent { get; set; } = false;
     public bool HasSeenCloudAiWarningOpenAI { get; set; } = false;
     public bool HasSeenCloudAiWarningAnthropic { get; set; } = false;
     public bool AdvancedMode { get; set; } = false;
 
-    // New — Theme support (Stufe 2)
+    // Theme support
     public ThemeMode Theme { get; set; } = ThemeMode.System;
 
-    // New — Window state persistence
+    // Window state persistence
     public double WindowWidth { get; set; }
     /// <summary>
     /// Zero for both width and height means no window size has been stored yet.

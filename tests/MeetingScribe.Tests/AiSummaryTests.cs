@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J10: AiSummaryService against the local AI server stand-in on 127.0.0.1.</summary>
+/// <summary>AiSummaryService against the local AI server stand-in on 127.0.0.1.</summary>
 public class AiSummaryTests : IDisposable
 {
     private const string Transcript = "We reviewed the budget. Anna will send the report by Friday. The launch moved to May.";

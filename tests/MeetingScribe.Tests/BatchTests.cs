@@ -6,7 +6,7 @@ using Xunit;
 namespace MeetingScribe.Tests;
 
 /// <summary>
-/// J12: BatchTranscriptionService in the trial (no key can license it) with the tiny Whisper model.
+/// BatchTranscriptionService in the trial (no key can license it) with the tiny Whisper model.
 /// The trial library limit counts the shared library folder, so each test empties it first.
 /// </summary>
 [Collection("Library")]

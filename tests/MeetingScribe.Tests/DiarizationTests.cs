@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J6: speaker diarization through DiarizationService, with placeholder model files.</summary>
+/// <summary>Speaker diarization through DiarizationService, with placeholder model files.</summary>
 [Collection("Diarization")]
 public class DiarizationTests
 {

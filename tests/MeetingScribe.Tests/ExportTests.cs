@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J11: every export format, with and without timestamps.</summary>
+/// <summary>Every export format, with and without timestamps.</summary>
 public class ExportTests
 {
     private readonly ExportService _export = new();

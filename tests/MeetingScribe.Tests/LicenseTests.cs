@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J15: trial and licence. license.json lives in the shared LocalApplicationData folder.</summary>
+/// <summary>Trial and licence. license.json lives in the shared LocalApplicationData folder.</summary>
 [Collection("License")]
 public class LicenseTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J7: live transcription fed by a recorder double that plays a WAV in place of the microphone.</summary>
+/// <summary>Live transcription fed by a recorder double that plays a WAV in place of the microphone.</summary>
 public class LiveTranscriptionTests
 {
     /// <summary>Plays a 16 kHz mono WAV through SamplesAvailable in 50 ms buffers, ten times real speed.</summary>

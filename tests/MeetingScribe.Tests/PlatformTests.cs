@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J17 ffmpeg check; J2 GPU status and the model it recommends.</summary>
+/// <summary>FFmpeg check; GPU status and the model it recommends.</summary>
 public class PlatformTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J3/J4: local files through WhisperTranscriptionService with the tiny model; model files.</summary>
+/// <summary>Local files through WhisperTranscriptionService with the tiny model; model files.</summary>
 public class TranscriptionTests
 {
     private static WhisperTranscriptionService NewService(out SettingsService settings)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MeetingScribe.Tests;
 
-/// <summary>J5: a WAV served on 127.0.0.1 is fetched by Debian's yt-dlp and transcribed.</summary>
+/// <summary>A WAV served on 127.0.0.1 is fetched by Debian's yt-dlp and transcribed.</summary>
 public class UrlDownloadTests
 {
     /// <summary>Serves one file at /talk.wav and answers 404 to everything else.</summary>
