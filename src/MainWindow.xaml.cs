@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         _appWindow.Resize(new Windows.Graphics.SizeInt32(1280, 820));
 
         WirePageEvents();
-        WireViewModelEvents(this);
+        WireViewModelEvents();
         // Both language selectors, this window's and the Settings page's, end in Loc.Language.
         Loc.LanguageChanged += OnLanguageChanged;
 
@@ -367,9 +367,9 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// The view models are resolved from the container; the flag keeps their events from being
-    /// subscribed twice, which would open each page twice. The page argument is not read.
+    /// subscribed twice, which would open each page twice.
     /// </summary>
-    void WireViewModelEvents(object page)
+    void WireViewModelEvents()
     {
         if (_eventsWired)
         {
@@ -445,7 +445,7 @@ public sealed partial class MainWindow : Window
     {
         // Must follow the order of NavView.MenuItems in the XAML; text is given by position, not
         // by tag.
-        var keys = new[]
+        var labels = new[]
         {
             Loc.NavHome,
             Loc.NavTranscription,
@@ -454,11 +454,11 @@ public sealed partial class MainWindow : Window
             Loc.NavBatch,
             Loc.NavStats,
         };
-        for (int i = 0; i < keys.Length && i < NavView.MenuItems.Count; i++)
+        for (int i = 0; i < labels.Length && i < NavView.MenuItems.Count; i++)
         {
             if (NavView.MenuItems[i] is NavigationViewItem item)
             {
-                item.Content = keys[i];
+                item.Content = labels[i];
             }
         }
 

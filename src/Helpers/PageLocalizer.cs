@@ -85,7 +85,7 @@ public static class PageLocalizer
                 case TextBlock tb: tb.Text = text; break;
                 // Buttons and similar content controls are only relabelled when their content is a
                 // plain string, so custom content such as icons or panels is preserved.
-                case Button { Content: string bs }: ((Button)fe).Content = text; break;
+                case Button { Content: string } btn: btn.Content = text; break;
                 case DropDownButton ddb when ddb.Content is string: ddb.Content = text; break;
                 case HyperlinkButton hb when hb.Content is string: hb.Content = text; break;
                 case ComboBoxItem cbi: cbi.Content = text; break;

@@ -177,12 +177,12 @@ public sealed class ExportService : IExportService
                     // Summary
                     if (!string.IsNullOrEmpty(meeting.Summary))
                     {
-                        col.Item().PaddingBottom(5).Text($"{Loc.ExportSummaryHeading}").FontSize(14).Bold();
+                        col.Item().PaddingBottom(5).Text(Loc.ExportSummaryHeading).FontSize(14).Bold();
                         col.Item().PaddingBottom(15).Text(meeting.Summary);
                     }
 
                     // Transcript
-                    col.Item().PaddingBottom(5).Text($"{Loc.ExportTranscriptHeading}").FontSize(14).Bold();
+                    col.Item().PaddingBottom(5).Text(Loc.ExportTranscriptHeading).FontSize(14).Bold();
 
                     if (plainText)
                     {

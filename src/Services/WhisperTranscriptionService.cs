@@ -283,7 +283,7 @@ public sealed partial class WhisperTranscriptionService : ITranscriptionService
                 model.IsDownloaded = IsModelDownloaded(model.Name);
             }
 
-            return (IReadOnlyList<WhisperModelInfo>)models;
+            return models;
         });
     }
 

@@ -429,7 +429,7 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
     {
         UniqueSpeakers = Segments
             .Where(s => !string.IsNullOrEmpty(s.SpeakerName))
-            .Select(s => s.SpeakerName!)
+            .Select(s => s.SpeakerName)
             .Distinct()
             .ToList();
     }
@@ -614,11 +614,10 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
 
         // Cloud-provider gate: first use requires opt-in acknowledgment.
         var provider = _settingsService.Settings.AiProvider;
-        var isLocal = provider.IsLocal;
         // The warning is shown once per cloud provider type. Any non-local provider that is not
         // OpenAI uses the Anthropic flag. The flag is saved right away and generation continues
         // without waiting for the user to respond.
-        if (!isLocal)
+        if (!provider.IsLocal)
         {
             var hasSeen = provider.Type == AiProviderType.OpenAI
                 ? _settingsService.Settings.HasSeenCloudAiWarningOpenAI
@@ -754,23 +753,23 @@ public partial class MeetingDetailViewModel : ObservableObject, IDisposable
 
         try
         {
-            var callbackDone = false;
+            var clusteringStarted = false;
             // Once a report reaches 100 percent the bar switches to indeterminate "clustering"
-            // mode. callbackDone stays true after that, so late or out-of-order percentage reports
-            // cannot move the bar back.
+            // mode. clusteringStarted stays true after that, so late or out-of-order percentage
+            // reports cannot move the bar back.
             var progressReporter = new Progress<DiarizationProgress>(p => {
                 _dispatcherQueue.TryEnqueue(() => {
                 // Progress<T> already posts to the context it was created on, and the extra
                 // TryEnqueue keeps the updates on this view model's dispatcher thread.
-                // callbackDone is only read and written inside these queued callbacks, so it needs
-                // no locking.
-                if (p.Percentage >= 100 && !callbackDone)
+                // clusteringStarted is only read and written inside these queued callbacks, so it
+                // needs no locking.
+                if (p.Percentage >= 100 && !clusteringStarted)
                 {
-                    callbackDone = true;
+                    clusteringStarted = true;
                     DiarizationIsIndeterminate = true;
                     DiarizationStatus = Helpers.Loc.DiaClustering;
                 }
-                else if (!callbackDone)
+                else if (!clusteringStarted)
                 {
                     DiarizationProgress = p.Percentage;
                     DiarizationStatus = $"{Helpers.Loc.DiaAnalyzing} {p.Percentage:F0}%";

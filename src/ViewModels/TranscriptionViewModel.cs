@@ -591,7 +591,8 @@ public partial class TranscriptionViewModel : ObservableObject
                     var diaProgress = new Progress<DiarizationProgress>(p =>
                     {
                         lastDiaCallbackPct = p.Percentage;
-                        // Background progress updates are suppressed — indeterminate bar shown during Phase 2
+                        // Background progress updates are suppressed — the bar goes indeterminate once
+                        // Whisper finishes while diarization is still running
                     });
 
                     diaTask = _diarizationService.DiarizeAsync(SelectedFilePath, diaProgress, _cts.Token);
